@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -28,11 +29,11 @@ namespace WebSocketServerSample
                     Name = "Echo Server",
                 };
 
-                var clientSessions = new List<SuperWebSocket.WebSocketSession>();
+                var clientSessions = new ConcurrentDictionary<SuperWebSocket.WebSocketSession, bool>();
                 wsServer.NewSessionConnected += new SuperSocket.SocketBase.SessionHandler<SuperWebSocket.WebSocketSession>((s) =>
                 {
                     Console.WriteLine(DateTime.Now.ToString() + " : New Session             : " + s.RemoteEndPoint.Address.ToString());
-                    clientSessions.Add(s);
+                    clientSessions.TryAdd(s, true);
                     // The count is read after the Add, so it includes the new client; the first
                     // client receives "1".
                     s.Send(clientSessions.Count.ToString());
@@ -40,7 +41,7 @@ namespace WebSocketServerSample
                 wsServer.SessionClosed += new SuperSocket.SocketBase.SessionHandler<SuperWebSocket.WebSocketSession, SuperSocket.SocketBase.CloseReason>((SuperWebSocket.WebSocketSession s, SuperSocket.SocketBase.CloseReason r) =>
                 {
                     Console.WriteLine(DateTime.Now.ToString() + " : Session Close           : " + s.RemoteEndPoint.Address.ToString());
-                    clientSessions.Remove(s);
+                    clientSessions.TryRemove(s, out _);
                 });
                 wsServer.NewDataReceived += new SuperSocket.SocketBase.SessionHandler<SuperWebSocket.WebSocketSession, byte[]>((s, d) =>
                 {
@@ -50,7 +51,7 @@ namespace WebSocketServerSample
                     // shorter payload yields an empty string. The result goes out to every client,
                     // the sender included.
                     var msg = new string(str.Skip(4).ToArray());
-                    Parallel.ForEach(clientSessions, (p) =>
+                    Parallel.ForEach(clientSessions.Keys, (p) =>
                     {
                         p.Send(msg);
                     });
@@ -62,7 +63,7 @@ namespace WebSocketServerSample
                     // fewer characters is broadcast as an empty string.
                     var msg = new string(m.Skip(4).ToArray());
 
-                    Parallel.ForEach(clientSessions, (p) =>
+                    Parallel.ForEach(clientSessions.Keys, (p) =>
                     {
                         p.Send(msg);
                     });

@@ -69,6 +69,12 @@ public class ProgramTests : IDisposable
             Assert.Equal(relayed, await Receive(other));
         }
         WaitFor("Message(0009) Recieved");
+        var churn = Task.Run(async () => { for (var i = 0; i < 500; i++) { var client = new ClientWebSocket(); await client.ConnectAsync(new Uri("ws://127.0.0.1/"), default); await client.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default); } });
+        while (!churn.IsCompleted)
+        {
+            await sender.SendAsync(new byte[9], WebSocketMessageType.Text, true, default);
+            await Receive(sender);
+        }
     }
 
     [Fact]
