@@ -16,14 +16,14 @@ namespace WebSocketServerSample
         {
             // The line typed in is used as the listening IP, not as a port; the port is fixed at
             // 80.
-            string inputPortNumber = Console.ReadLine();
+            string inputIpAddress = Console.ReadLine();
             using (var wsServer = new SuperWebSocket.WebSocketServer())
             {
                 var rootConfig = new SuperSocket.SocketBase.Config.RootConfig();
                 var serverConfig = new SuperSocket.SocketBase.Config.ServerConfig
                 {
                     Port = 80,
-                    Ip = inputPortNumber,
+                    Ip = inputIpAddress,
                     MaxConnectionNumber = 1024,
                     Mode = SuperSocket.SocketBase.SocketMode.Tcp,
                     Name = "Echo Server",
